@@ -12,8 +12,6 @@ using Alexandria.Misc;
 using UnityEngine;
 using Dungeonator;
 using HarmonyLib;
-using Alexandria.EnemyAPI;
-using Alexandria.CharacterAPI;
 
 namespace TemplarItems
 {
@@ -36,6 +34,9 @@ namespace TemplarItems
         {
             try
             {
+                // Patches are applied at Start, before the game manager exists, so the synergy
+                // skin, icon swap, movement and footing hooks are in place before any item is
+                // used. A patch failure is logged and registration still goes ahead.
                 _harmony = new Harmony(GUID);
                 _harmony.PatchAll();
             }
@@ -51,6 +52,8 @@ namespace TemplarItems
 
         public void GMStart(GameManager g)
         {
+            // Items must be registered before the synergies, because the synergy entries refer to
+            // them by their "tkc:" ids.
             TemplarArmor.Register();
             TemplarHelmet.Register();
             TemplarRosary.Register();
