@@ -34,20 +34,26 @@ namespace TemplarItems
             Alexandria.ItemAPI.ItemBuilder.SetupItem(item, shortDesc, longDesc, "tkc");
             item.quality = PickupObject.ItemQuality.B;
             // Added to the main item loot table with weight 1.0, so it can appear as a random
-            // reward.
+            // reward. Unlike the armor, this item is added to the item loot pool with weight 1.
             Alexandria.Misc.LootUtility.AddItemToPool(GameManager.Instance.RewardManager.ItemsLootTable, item, 1.0f);
         }
 
         public override void Pickup(PlayerController player)
         {
+            // Guards against subscribing twice, which would roll the block chance twice per hit.
             if (m_pickedUp) return;
 
             player.healthHaver.ModifyDamage += ModifyIncomingDamage;
+            // The owner is kept so OnDestroy can unsubscribe even when Drop never runs.
             _subscribedPlayer = player;
 
             base.Pickup(player);
         }
 
+        /// <summary>
+        /// Runs on every hit the owner takes. Setting ModifiedDamage to zero cancels the whole hit,
+        /// not just part of it.
+        /// </summary>
         private void ModifyIncomingDamage(HealthHaver source, HealthHaver.ModifyDamageEventArgs args)
         {
             // EventArgs.Empty carries no damage value to change, so it is ignored.
@@ -57,7 +63,7 @@ namespace TemplarItems
             // 0.05, giving 0.20 or 0.30.
             float chance = source.Armor >= 1f ? ArmoredChance : BaseChance;
             PlayerController owner = source.GetComponent<PlayerController>();
-            if (owner != null && Alexandria.ItemAPI.CustomSynergies.PlayerHasActiveSynergy(owner, "Heavy Plating"))
+            if (owner != null && Alexandria.ItemAPI.CustomSynergies.PlayerHasActiveSynergy(owner, TemplarArmorSynergies.HeavyPlatingSynergyName))
             {
                 chance += 0.05f;
             }
@@ -80,6 +86,7 @@ namespace TemplarItems
             {
                 player.healthHaver.ModifyDamage -= ModifyIncomingDamage;
             }
+            // Cleared so OnDestroy does not unsubscribe a second time after a drop.
             _subscribedPlayer = null;
 
             return result;

@@ -44,6 +44,8 @@ namespace TemplarItems
             string shortDescription = "Sanctified Steel";
             string longDescription = "Despite being worn and battered this armor still provides good protection, after all, you are covered in metal.\n\nGrants immunity to enemy contact damage, and multiplies dodge roll damage by 7.Also grants a piece of armor on pickup and the steady footing of Heavy Boots.";
             ItemBuilder.SetupItem(item, shortDescription, longDescription, "tkc");
+            // The id is stored for the heavy-boots footing patch, which checks for it by pickup
+            // id.
             TemplarArmorId = item.PickupObjectId;
 
             // The DodgeRollDamage stat is multiplied by 7 while the item is held, e.g. 1.0 becomes
@@ -75,6 +77,8 @@ namespace TemplarItems
             // The flag is set on the TemplarArmor component of the returned debris, which is the
             // object a later pickup of it will carry.
             result.GetComponent<TemplarArmor>().m_pickedUpThisRun = true;
+            // Gun modifiers are removed before recalculating so the dropped armor leaves no bow
+            // bonus behind.
             RemoveSyncedModifiers();
             RestoreAllBowAmmo();
             // Stats are recalculated so the cleared gun modifiers stop counting at once; skipped
@@ -95,6 +99,11 @@ namespace TemplarItems
             base.OnDestroy();
         }
 
+        /// <summary>
+        /// Each frame the bow modifiers are kept on the held gun only while it is a bow-type gun
+        /// and the synergy is active. Switching guns moves the modifiers over and triggers one stat
+        /// recalculation, not one per frame.
+        /// </summary>
         private void Update()
         {
             if (!m_pickedUp || m_owner == null) return;
@@ -110,7 +119,7 @@ namespace TemplarItems
             // synergy is active.
             bool wantsSync = currentGun != null
                 && TemplarArmorSynergies.IsBowTypeGun(currentGun)
-                && CustomSynergies.PlayerHasActiveSynergy(owner, "A Familiar Weapon");
+                && CustomSynergies.PlayerHasActiveSynergy(owner, TemplarArmorSynergies.CrossbowSynergyName);
 
             if (wantsSync)
             {
@@ -120,6 +129,8 @@ namespace TemplarItems
                 if (_syncedGun != currentGun)
                 {
                     RemoveSyncedModifiers();
+                    // This overwrites any modifiers the gun already had in
+                    // currentGunStatModifiers. RemoveSyncedModifiers later sets the field to null.
                     currentGun.currentGunStatModifiers = TemplarArmorSynergies.CreateCrossbowSynergyModifiers();
                     _syncedGun = currentGun;
                     owner.stats.RecalculateStats(owner, false, false);
@@ -147,7 +158,7 @@ namespace TemplarItems
 
             List<Gun> allGuns = (owner.inventory != null) ? owner.inventory.AllGuns : null;
             bool synergy = allGuns != null
-                && CustomSynergies.PlayerHasActiveSynergy(owner, "A Familiar Weapon");
+                && CustomSynergies.PlayerHasActiveSynergy(owner, TemplarArmorSynergies.CrossbowSynergyName);
 
             // First pass: a buffed gun stays buffed only while it is non-null, still in the
             // inventory and the synergy holds; every other entry goes back to its original max
