@@ -647,6 +647,7 @@ public static class PickupObjectDatabase
     /// </summary>
     public static void Add(PickupObject item)
     {
+        RuntimeHelpers.RunClassConstructor(typeof(Gungeon.Game).TypeHandle);
         if (item.PickupObjectId < 0) item.PickupObjectId = Objects.Count == 0 ? 0 : Objects.Keys.Max() + 1;
         Objects[item.PickupObjectId] = item;
     }
