@@ -80,13 +80,15 @@ namespace TemplarItems
             // Gun modifiers are removed before recalculating so the dropped armor leaves no bow
             // bonus behind.
             RemoveSyncedModifiers();
-            RestoreAllBowAmmo();
             // Stats are recalculated so the cleared gun modifiers stop counting at once; skipped
             // when the player or its stats are gone.
             if (player != null && player.stats != null)
             {
                 player.stats.RecalculateStats(player, false, false);
             }
+            // Restored after the recalculation, so the clamp uses the ammo capacity without the
+            // crossbow bonus.
+            RestoreAllBowAmmo();
             return result;
         }
 
