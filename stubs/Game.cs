@@ -560,14 +560,12 @@ public class MidGameSaveData
 {
     public string midGameSaveGuid;
     public GameManager.GameType savedGameType;
-    public GlobalDungeonData.ValidTilesets levelSaved;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public MidGameSaveData(PlayerController p1, PlayerController p2, GlobalDungeonData.ValidTilesets tileset, string midGameSaveGuid)
     {
         this.midGameSaveGuid = midGameSaveGuid;
         savedGameType = GameManager.Instance.CurrentGameType;
-        levelSaved = tileset;
     }
 
     /// <summary>

@@ -315,11 +315,6 @@ namespace UnityEngine
         {
             return new Vector2(v.x * d, v.y * d);
         }
-
-        public override string ToString()
-        {
-            return $"({x}, {y})";
-        }
     }
 
     public struct Vector3
@@ -348,11 +343,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        }
-
-        public override string ToString()
-        {
-            return $"({x}, {y}, {z})";
         }
     }
 
@@ -421,12 +411,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
         public int width { get; internal set; }
         public int height { get; internal set; }
-        public TextureFormat format { get; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }

@@ -74,7 +74,6 @@ public class tk2dSpriteAnimator : MonoBehaviour
     private bool _playing;
 
     public tk2dSpriteAnimationClip CurrentClip { get; private set; }
-    public int CurrentFrame { get; private set; }
 
     public void Play(string name)
     {
@@ -108,7 +107,6 @@ public class tk2dSpriteAnimator : MonoBehaviour
 
     private void ShowFrame(int index)
     {
-        CurrentFrame = index;
         tk2dBaseSprite sprite = GetComponent<tk2dBaseSprite>();
         if (CurrentClip == null || sprite == null) return;
         tk2dSpriteAnimationFrame frame = CurrentClip.frames[index];
