@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Alexandria.ItemAPI;
 using Alexandria.Misc;
 using UnityEngine;
@@ -26,6 +27,11 @@ namespace TemplarItems
         /// before moving the modifiers to another gun.
         /// </summary>
         private Gun _syncedGun;
+        /// <summary>
+        /// The synced gun's own modifiers, kept next to the crossbow ones and put back on it when
+        /// they are removed.
+        /// </summary>
+        private StatModifier[] _syncedGunOwnModifiers;
         /// <summary>
         /// Maps each ammo-buffed gun to its base max ammo before the buff; created lazily in
         /// SyncBowAmmo and emptied entry by entry in RestoreBowAmmo.
@@ -131,9 +137,11 @@ namespace TemplarItems
                 if (_syncedGun != currentGun)
                 {
                     RemoveSyncedModifiers();
-                    // This overwrites any modifiers the gun already had in
-                    // currentGunStatModifiers. RemoveSyncedModifiers later sets the field to null.
-                    currentGun.currentGunStatModifiers = TemplarArmorSynergies.CreateCrossbowSynergyModifiers();
+                    // The gun keeps any modifiers it already had in currentGunStatModifiers;
+                    // RemoveSyncedModifiers later puts them back alone.
+                    _syncedGunOwnModifiers = currentGun.currentGunStatModifiers;
+                    StatModifier[] crossbowModifiers = TemplarArmorSynergies.CreateCrossbowSynergyModifiers();
+                    currentGun.currentGunStatModifiers = _syncedGunOwnModifiers == null ? crossbowModifiers : _syncedGunOwnModifiers.Concat(crossbowModifiers).ToArray();
                     _syncedGun = currentGun;
                     owner.stats.RecalculateStats(owner, false, false);
                 }
@@ -267,8 +275,9 @@ namespace TemplarItems
         {
             if (_syncedGun != null)
             {
-                _syncedGun.currentGunStatModifiers = null;
+                _syncedGun.currentGunStatModifiers = _syncedGunOwnModifiers;
                 _syncedGun = null;
+                _syncedGunOwnModifiers = null;
             }
         }
     }

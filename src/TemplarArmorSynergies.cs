@@ -172,8 +172,8 @@ namespace TemplarItems
 
             tk2dSpriteCollectionData collection = SpriteBuilder.ConstructCollection(shieldGO, "TemplarShieldVisual_Collection");
 
-            // The "up" clip plays once at 12 fps. When it finishes, the handler below starts the
-            // looping "on" clip.
+            // The "up" clip plays once at 12 fps. When it finishes, the handler that
+            // ShowCustomShieldVisual gives each copy starts the looping "on" clip.
             AnimationBuilder.AddAnimationToObject(
                 shieldGO,
                 collection,
@@ -190,14 +190,6 @@ namespace TemplarItems
             // The "on" clip is appended to the same animator library, because AnimationCompleted
             // looks the clip up by name.
             AddClip(collection, shieldSprite.spriteAnimator, CustomOnClipName, tk2dSpriteAnimationClip.WrapMode.Loop, onSprites, 12, new Vector2(16f, 15f));
-
-            shieldSprite.spriteAnimator.AnimationCompleted += delegate (tk2dSpriteAnimator a, tk2dSpriteAnimationClip clip)
-            {
-                if (clip.name == CustomUpClipName)
-                {
-                    a.Play(CustomOnClipName);
-                }
-            };
 
             // Made a fake prefab so the template stays hidden. Each copy is turned on explicitly
             // after instantiating.
@@ -242,6 +234,14 @@ namespace TemplarItems
             customSprite.HeightOffGround = 1.0625f;
             customSprite.UpdateZDepth();
 
+            // Instantiating copies no event handlers, so each copy gets its own.
+            customSprite.spriteAnimator.AnimationCompleted += delegate (tk2dSpriteAnimator a, tk2dSpriteAnimationClip clip)
+            {
+                if (clip.name == CustomUpClipName)
+                {
+                    a.Play(CustomOnClipName);
+                }
+            };
             customSprite.spriteAnimator.Play(CustomUpClipName);
         }
 

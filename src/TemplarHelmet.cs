@@ -31,7 +31,7 @@ namespace TemplarItems
 
         /// <summary>
         /// Baseline for telling real health loss from armor-only hits; refreshed on every damage
-        /// event and whenever the owner changes.
+        /// event, whenever the owner changes and every frame, so healing raises it.
         /// </summary>
         private float _lastKnownHealth;
         private PlayerController _myOwner;
@@ -112,6 +112,8 @@ namespace TemplarItems
                     _myOwner.OnReceivedDamage += OnPlayerReceivedDamage;
                 }
             }
+            if (_myOwner != null)
+                _lastKnownHealth = _myOwner.healthHaver.GetCurrentHealth();
 
             // Subscribe to the room's OnEnemiesCleared event to auto-charge after clearing a room
             RoomHandler room = _myOwner != null ? _myOwner.CurrentRoom : null;

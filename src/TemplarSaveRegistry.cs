@@ -80,6 +80,7 @@ namespace TemplarItems
             if (string.IsNullOrEmpty(saveGuid)) return null;
             string prefix = MakePrefix(saveGuid, playerIndex);
             List<string> entries = Load();
+            if (entries == null) return null;
             // The first line with the matching prefix wins; e.g. prefix "2:abc=" and line
             // "2:abc=PlayerTemplar" give "PlayerTemplar".
             for (int i = 0; i < entries.Count; i++)
@@ -98,6 +99,8 @@ namespace TemplarItems
 
             string prefix = MakePrefix(saveGuid, playerIndex);
             List<string> entries = Load();
+            // An unreadable file is left as it is rather than rewritten without its other lines.
+            if (entries == null) return;
 
             int existing = -1;
             for (int i = 0; i < entries.Count; i++)
@@ -172,8 +175,9 @@ namespace TemplarItems
             }
             catch (Exception ex)
             {
-                // On a read error the list comes back empty, so lookups find nothing.
+                // On a read error null comes back, so lookups find nothing and nothing is written.
                 Plugin.Log("Character save record could not be read: " + ex.Message, "#FF0000");
+                return null;
             }
             return entries;
         }

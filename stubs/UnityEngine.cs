@@ -620,12 +620,13 @@ namespace UnityEngine
 
         /// <summary>
         /// Values Unity's serialization carries over: Object references, plain values, arrays,
-        /// lists and [Serializable] classes. Other classes (a dictionary, say) keep the copy's own
-        /// fresh value.
+        /// lists and [Serializable] classes. Other classes (a dictionary, say) and delegates (event
+        /// handlers) keep the copy's own fresh value.
         /// </summary>
         private static bool Copyable(Type type, object value)
         {
-            if (value == null || type.IsValueType || value is string || value is Object || value is Delegate || value is Array) return true;
+            if (value is Delegate) return false;
+            if (value == null || type.IsValueType || value is string || value is Object || value is Array) return true;
             Type valueType = value.GetType();
             return (valueType.IsGenericType && valueType.GetGenericTypeDefinition() == typeof(List<>))
                 || (valueType.IsSerializable && valueType.Namespace != "System" && !(valueType.Namespace ?? "").StartsWith("System."));

@@ -1,5 +1,6 @@
 using System.Linq;
 using Dungeonator;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -116,6 +117,15 @@ namespace TemplarItems.Tests
             player.healthHaver.Armor = 0f;
             Assert.False(helmet.CanBeUsed(player));
             player.CurrentRoom.ClearAllEnemies();
+            Assert.True(helmet.CanBeUsed(player));
+
+            // Health lost after a heal recharges it, even when it falls no lower than before.
+            helmet.Use(player);
+            Host.RunFrames(50);
+            player.healthHaver.Armor = 0f;
+            Traverse.Create(player.healthHaver).Field("currentHealth").SetValue(3f);
+            Host.RunFrames(1);
+            player.healthHaver.ApplyDamage(1f);
             Assert.True(helmet.CanBeUsed(player));
         }
 

@@ -70,12 +70,15 @@ namespace TemplarItems.Tests
             Gun bow = AddGun(player, "bow", 100, 100);
             Gun crossbow = AddGun(player, "crossbow", 100, 100);
             Gun pistol = AddGun(player, null, 200, 200);
+            StatModifier[] bowOwn = { new StatModifier { statToBoost = PlayerStats.StatType.Coolness, amount = 1f, modifyType = StatModifier.ModifyMethod.ADDITIVE } };
+            bow.currentGunStatModifiers = bowOwn;
             Host.RunFrames(1);
-            Assert.NotNull(bow.currentGunStatModifiers);
+            Assert.Equal(1.25f, player.stats.GetStatValue(PlayerStats.StatType.Damage));
+            Assert.Equal(1f, player.stats.GetStatValue(PlayerStats.StatType.Coolness));
 
             player.inventory.ChangeGun(crossbow);
             Host.RunFrames(1);
-            Assert.Null(bow.currentGunStatModifiers);
+            Assert.Same(bowOwn, bow.currentGunStatModifiers);
             Assert.NotNull(crossbow.currentGunStatModifiers);
             Assert.Equal(1.25f, player.stats.GetStatValue(PlayerStats.StatType.Damage));
 
