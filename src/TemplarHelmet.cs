@@ -112,7 +112,7 @@ namespace TemplarItems
                     _myOwner.OnReceivedDamage += OnPlayerReceivedDamage;
                 }
             }
-            if (_myOwner != null)
+            else if (_myOwner != null)
                 _lastKnownHealth = _myOwner.healthHaver.GetCurrentHealth();
 
             // Subscribe to the room's OnEnemiesCleared event to auto-charge after clearing a room
