@@ -32,7 +32,7 @@ namespace TemplarItems
                 SteadyBulwarkSynergyName,
                 new List<string>
                 {
-                    $"tkc:{"templar_armor"}",
+                    "tkc:templar_armor",
                     "shield_of_the_maiden"
                 },
                 null,
@@ -43,8 +43,8 @@ namespace TemplarItems
                 HeavyPlatingSynergyName,
                 new List<string>
                 {
-                    $"tkc:{"templar_armor"}",
-                    $"tkc:{"reinforced_pauldrons"}"
+                    "tkc:templar_armor",
+                    "tkc:reinforced_pauldrons"
                 },
                 null,
                 true
@@ -86,7 +86,7 @@ namespace TemplarItems
                 CrossbowSynergyName,
                 new List<string>
                 {
-                    $"tkc:{"templar_armor"}",
+                    "tkc:templar_armor",
                 },
                 bowTypeGuns,
                 true
