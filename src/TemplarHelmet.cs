@@ -248,7 +248,7 @@ namespace TemplarItems
             if (!_equipInterrupted)
             {
                 AkSoundEngine.PostEvent("Play_OBJ_metalskin_activate_01", user.gameObject);
-                int armorGranted = CustomSynergies.PlayerHasActiveSynergy(user, "Heavy Plating") ? 2 : 1;
+                int armorGranted = CustomSynergies.PlayerHasActiveSynergy(user, TemplarArmorSynergies.HeavyPlatingSynergyName) ? 2 : 1;
                 user.healthHaver.Armor += armorGranted;
                 // Charge is spent only on a finished equip; an interrupted one keeps it, and the
                 // damage that interrupted it already set it anyway.
